@@ -1,0 +1,10 @@
+namespace GameClient
+{
+    public enum GameState
+    {
+
+        MainMenu,
+        InGame
+
+    }
+}
