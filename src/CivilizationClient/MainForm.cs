@@ -16,7 +16,7 @@ namespace CivilizationClient
     public class MainForm : Form
     {
 		private string currentUsername;
-		private string serverUrl = "https://game-proxy.example/api/proxy";
+		private string serverUrl = Environment.GetEnvironmentVariable("CIVILIZATION_PROXY_URL") ?? "https://game-proxy.example/api/proxy";
         private JavaScriptSerializer serializer = new JavaScriptSerializer();
         private System.Windows.Forms.Timer refreshTimer;
         private string usernameFile = "username.txt";
@@ -177,11 +177,12 @@ namespace CivilizationClient
 		public MainForm()
 		{
 			InitializeComponent();
+			ServicePointManager.DefaultConnectionLimit = 8;   // 两个事件流各占一个连接，请求仍需空闲连接
 			refreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
 			refreshTimer.Tick += (s, e) => { if (!isRefreshing) ThreadPool.QueueUserWorkItem(_ => { isRefreshing = true; RefreshState(); RefreshMessages(); isRefreshing = false; }); };
 			refreshTimer.Start();
 			TryAutoLogin();
-			ThreadPool.QueueUserWorkItem(_ => RefreshNationList());
+			Shown += (s, e) => ThreadPool.QueueUserWorkItem(_ => RefreshNationList());
 			StartSSEMap();
 			StartSSEState();
 		}
@@ -634,7 +635,7 @@ private string[] GetFreeNationList()
     data["action"] = "nations";
     string resp = RequestProxy(data);
     var nations = serializer.Deserialize<List<Dictionary<string, object>>>(resp);
-    return nations.Where(n => n["currentUsername"] == null).Select(n => n["name"].ToString()).ToArray();
+    return nations.Where(n => n["playerUsername"] == null).Select(n => n["name"].ToString()).ToArray();
 }
 
 		private void AddActionButton(string text, string actionType, string param, ref int x, ref int y)
@@ -695,8 +696,7 @@ private void RefreshNationList()
         data["action"] = "nations";
         string resp = RequestProxy(data);
         var nations = serializer.Deserialize<List<Dictionary<string, object>>>(resp);
-        if (lbNations.InvokeRequired)
-            lbNations.Invoke(new Action(() => {
+        Action update = () => {
                 lbNations.Items.Clear();
                 int maxWidth = 0;
                 using (var g = lbNations.CreateGraphics())
@@ -715,7 +715,8 @@ private void RefreshNationList()
                     }
                 }
                 lbNations.HorizontalExtent = maxWidth;
-            }));
+            };
+        if (lbNations.InvokeRequired) lbNations.Invoke(update); else update();
     }
     catch(Exception ex) { MessageBox.Show("刷新国家列表失败：" + ex.Message); }
 }
@@ -1091,7 +1092,7 @@ private void SSEMapLoop()
 
 private void StartSSEState()
 {
-    if (sseActive) return;   // 共享标志，两个线程都用
+    if (sseStateThread != null) return;   // 每个流只启动一个线程
     sseActive = true;
     sseStateThread = new Thread(SSEStateLoop);
     sseStateThread.IsBackground = true;
