@@ -21,6 +21,8 @@ namespace CivilizationClient.Tests
             var known = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             var queue = new Queue<Func<Form, bool>>(answers);
             Seen.Clear();
+            bool unexpected = false;
+            Exception failure = null;
             var timer = new Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
@@ -28,12 +30,17 @@ namespace CivilizationClient.Tests
                 if (form == null) return;
                 known.Add(form);
                 Seen.Add(form.Text + "|" + Text(form));
-                if (queue.Count == 0) throw new InvalidOperationException("unexpected dialog: " + Seen.Last());
-                queue.Dequeue()(form);
+                var answer = queue.Count > 0 ? queue.Dequeue() : f => { unexpected = true; f.Close(); return true; };
+                form.BeginInvoke(new Action(() =>
+                {
+                    try { answer(form); }
+                    catch (Exception ex) { failure = failure ?? ex; form.Close(); }
+                }));
             };
             timer.Start();
             try { act(); } finally { timer.Stop(); timer.Dispose(); }
-            Assert.True(queue.Count == 0, "dialogs not shown; seen: " + string.Join(" / ", Seen));
+            if (failure != null) throw new Exception("answer failed", failure);
+            Assert.True(queue.Count == 0 && !unexpected, "dialogs answered: " + string.Join(" / ", Seen));
         }
 
         /// <summary>A window's text with its controls'; Mono draws a message box's text itself, so it is read from the box.</summary>
@@ -67,6 +74,8 @@ namespace CivilizationClient.Tests
             return Yes(f);
         };
 
+        public static string[] Items(Form f) => All(f).OfType<ListBox>().First().Items.Cast<object>().Select(i => i.ToString()).ToArray();
+
         /// <summary>Double-clicks the list item of a selection dialog.</summary>
         public static Func<Form, bool> Pick(string item) => f =>
         {
@@ -77,5 +86,21 @@ namespace CivilizationClient.Tests
         };
 
         public static Func<Form, bool> Close => f => { f.Close(); return true; };
+
+        /// <summary>Ticks the named items of a multi-select dialog and confirms.</summary>
+        public static Func<Form, bool> Check(params string[] items) => f =>
+        {
+            var list = All(f).OfType<CheckedListBox>().First();
+            for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, items.Contains(list.Items[i].ToString()));
+            return Click("确定")(f);
+        };
+
+        /// <summary>Pays the given coins in the wage dialog.</summary>
+        public static Func<Form, bool> Pay(int copper, int aluminum = 0, int silver = 0) => f =>
+        {
+            var amounts = All(f).OfType<NumericUpDown>().ToArray();
+            amounts[0].Value = copper; amounts[1].Value = aluminum; amounts[2].Value = silver;
+            return Click("支付工资")(f);
+        };
     }
 }
