@@ -17,6 +17,8 @@ sealed class _SmallBasicProgram
     static Primitive obstaclex;
     static Primitive obstacley;
 	
+    static void Main() => _Main();
+
     static void _Main()
     {
         SmallBasicApplication.BeginProgram();

@@ -47,8 +47,7 @@ namespace CivilizationClient.Tests
                 c.Click("炼铁", Dialogs.Input("3"), f => { Assert.Contains("IronOre x3", Dialogs.Text(f)); return Dialogs.Yes(f); }, Dialogs.Click("不发工资"));
                 Assert.Equal("IronOre x3", LastOperation(bob)["Resource"]);
 
-                lock (c.Server.Players) bob.CoinCopper = 2;
-                c.Click("娱乐", Dialogs.Yes, Dialogs.Pay(5), Dialogs.Yes);
+                c.Click("娱乐", Dialogs.Yes, f => { lock (c.Server.Players) bob.CoinCopper = 2; return Dialogs.Pay(5)(f); }, Dialogs.Yes);
                 Assert.Contains("操作失败: 国库不足以支付工资", Dialogs.Seen.Last());
                 Assert.Equal(5, bob.Operations.Count);
             }

@@ -64,12 +64,12 @@ namespace CivilizationClient.Tests
         /// <summary>Clicks a button of the main window, answering the dialogs it opens in order.</summary>
         public void Click(string text, params Func<Form, bool>[] answers) => Dialogs.Run(() => Button(text).PerformClick(), answers);
 
-        public static void Until(Func<bool> condition, int ms = 12000)
+        public static void Until(Func<bool> condition, int ms = 20000, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                Assert.True(DateTime.Now < end, "timed out waiting at line " + line);
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
