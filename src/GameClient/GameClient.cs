@@ -366,7 +366,7 @@ namespace GameClient
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="args"></param>
-        protected override void OnExiting(object sender, EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             // Running is cleared before NetClient.Exit, so other threads that check it stop their
             // loops.
@@ -419,10 +419,12 @@ namespace GameClient
 
             #region Mouse
             MouseState mouseState = Mouse.GetState();//Get the mouse state
-            if (leftButton != (mouseState.LeftButton == ButtonState.Pressed))//Check left mouse button
+            if (!leftButton && mouseState.LeftButton == ButtonState.Pressed)//Check left mouse button
                 LeftClick();
-            if (rightButton != (mouseState.RightButton == ButtonState.Pressed))//Check right mouse button
+            if (!rightButton && mouseState.RightButton == ButtonState.Pressed)//Check right mouse button
                 RightClick();
+            leftButton = mouseState.LeftButton == ButtonState.Pressed;
+            rightButton = mouseState.RightButton == ButtonState.Pressed;
             Point deltaSpeed = mouseState.Position - oldMousePos;//Change in mouse position
             // Movement of more than 5 pixels in one frame counts as real mouse use. Smaller jitter
             // keeps adding to the idle time, and after 2 idle seconds the cursor hides.
