@@ -162,6 +162,16 @@ namespace GameClient.Tests
         }
 
         [Fact]
+        public void CursorHidesAfterTwoIdleSeconds()
+        {
+            Desktop.Run($"mousemove --window {f.Window} 300 200 sleep 0.1 mousemove --window {f.Window} 400 240");
+            Desktop.Until(() => f.Game.IsMouseVisible);
+            Thread.Sleep(1000);
+            Assert.True(f.Game.IsMouseVisible);
+            Desktop.Until(() => !f.Game.IsMouseVisible, 3000);
+        }
+
+        [Fact]
         public void ClockSyncKeepsGlobalTimeWithTheServer()
         {
             double first = Net.GlobalTime;
