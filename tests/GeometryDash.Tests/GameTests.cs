@@ -117,7 +117,7 @@ namespace GeometryDash.Tests
             try
             {
                 string id = null;
-                Until(() => (id = windows().Except(before).FirstOrDefault()) != null);
+                Until(() => (id = windows().Except(before).FirstOrDefault()) != null, 30000);
                 Thread.Sleep(500);
                 Assert.False(game.HasExited);
                 // What a window manager sends when the close button is clicked.
