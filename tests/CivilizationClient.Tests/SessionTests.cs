@@ -100,8 +100,11 @@ namespace CivilizationClient.Tests
                     c.Server.Messages.Add("hello");
                 }
                 c.Server.Tick();
-                c.Button("刷新").PerformClick();
-                ClientFixture.Until(() => c.Field<Label>("lblGameTime").Text == "游戏时间: 第1年1月1日 1时" && c.Items("lbMessages").Contains("hello"));
+                ClientFixture.Until(() =>
+                {
+                    c.Button("刷新").PerformClick();
+                    return c.Field<Label>("lblGameTime").Text == "游戏时间: 第1年1月1日 1时" && c.Items("lbMessages").Contains("hello");
+                });
                 Assert.Contains("木材:50", c.Field<RichTextBox>("txtResources").Text);
                 Assert.Contains("建筑: WoodenHouse", c.Field<RichTextBox>("txtResources").Text);
                 Assert.Contains("collect Wood 剩余 19.0点", c.Field<RichTextBox>("txtOperations").Text);
