@@ -731,11 +731,9 @@ private void RefreshNationList()
 				string resp = RequestProxy(data);
 				var msgs = serializer.Deserialize<List<string>>(resp);
 				// 更新控件文本
-				if (lbMessages.InvokeRequired)
-					lbMessages.Invoke(new Action(() => {
+				Action update = () => {
 						lbMessages.Items.Clear();
 						foreach (var m in msgs) lbMessages.Items.Add(m);
-					}));
 				// 计算水平滚动宽度
 				int maxWidth = 0;
 				using (var g = lbMessages.CreateGraphics())
@@ -747,6 +745,8 @@ private void RefreshNationList()
 					}
 				}
 				lbMessages.HorizontalExtent = maxWidth;
+				};
+				if (lbMessages.InvokeRequired) lbMessages.Invoke(update); else update();
 			}
 			catch { }
 		}
@@ -869,8 +869,8 @@ private void RefreshNationList()
 					int usedRound = Convert.ToInt32(stateObj["ActionsUsedThisRound"]);
 					int maxPerSlot = Convert.ToInt32(stateObj["MaxActionsPerTimeSlot"]);
 					int usedSlot = Convert.ToInt32(stateObj["TimeSlotActionsUsed"]);
-					lblActionsRound.Text = $"本轮行动: {usedRound}/{maxPerRound}";
-					lblActionsSlot.Text = $"本时间点: {usedSlot}/{maxPerSlot}";
+					Action showActions = () => { lblActionsRound.Text = $"本轮行动: {usedRound}/{maxPerRound}"; lblActionsSlot.Text = $"本时间点: {usedSlot}/{maxPerSlot}"; };
+					if (lblActionsRound.InvokeRequired) lblActionsRound.Invoke(showActions); else showActions();
 				}
 
 				// 资源列表
@@ -1191,8 +1191,8 @@ private void ProcessStateUpdate(Dictionary<string, object> data)
         int usedRound = Convert.ToInt32(stateObj["ActionsUsedThisRound"]);
         int maxPerSlot = Convert.ToInt32(stateObj["MaxActionsPerTimeSlot"]);
         int usedSlot = Convert.ToInt32(stateObj["TimeSlotActionsUsed"]);
-        lblActionsRound.Text = $"本轮行动: {usedRound}/{maxPerRound}";
-        lblActionsSlot.Text = $"本时间点: {usedSlot}/{maxPerSlot}";
+        Action showActions = () => { lblActionsRound.Text = $"本轮行动: {usedRound}/{maxPerRound}"; lblActionsSlot.Text = $"本时间点: {usedSlot}/{maxPerSlot}"; };
+        if (lblActionsRound.InvokeRequired) lblActionsRound.Invoke(showActions); else showActions();
     }
 
     // 建筑列表
