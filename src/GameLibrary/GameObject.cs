@@ -21,16 +21,14 @@ namespace GameLibrary
         private static GameObjectList _gameObjectList;
         private static Action<GameObject> _refresh;
         private static Action<Packet, GameObject> _message;
-        protected static ContentManager Content { get; private set; }
 
-        /// <summary>refreshFast and remove are null on a client.</summary>
+        /// <summary>refreshFast and remove are null on a client; the objects draw generated textures, so content is not needed.</summary>
         public static void Init(GameObjectList gameObjectList, Action<GameObject> refresh, Action<GameObject> refreshFast, Action<GameObject> remove,
                                 Action<Packet, GameObject> message, ContentManager content)
         {
             _gameObjectList = gameObjectList;
             _refresh = refresh;
             _message = message;
-            Content = content;
         }
 
         public static Type GetGameObjectType(int goDataType) => _types[goDataType];

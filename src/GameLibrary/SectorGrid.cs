@@ -38,15 +38,14 @@ namespace GameLibrary
         private static readonly Color[] _tileColors = { Color.ForestGreen, Color.SandyBrown, Color.Gray, Color.SteelBlue };
         private static readonly Dictionary<Point, Sector> _sectors = new Dictionary<Point, Sector>();
         private static readonly HashSet<Point> _requested = new HashSet<Point>();
-        private static ContentManager _content;
         private static GraphicsDevice _graphicsDevice;
 
         /// <summary>The sector the player is in; RequestSector counts from it.</summary>
         public static Point ClientSectorOrigin { get; private set; }
 
+        /// <summary>Starts with no sectors; the ground is drawn from generated textures, so content is not needed.</summary>
         public static void ClientInit(ContentManager content)
         {
-            _content = content;
             lock (_sectors)
             {
                 _sectors.Clear();

@@ -19,7 +19,6 @@ namespace GameServer
         private class Client
         {
             public Socket Socket;
-            public int PlayerID;
             public readonly HashSet<int> Objects = new HashSet<int>();
         }
 
@@ -126,8 +125,8 @@ namespace GameServer
                 case MethodDataType.ClientInfoRequest:
                     lock (_clients)
                     {
-                        client.PlayerID = _nextPlayerID++;
-                        Send(client, Build(PacketType.MethodData, (int)method, client.PlayerID, (client.PlayerID - 1) % 5 * 22f, 0f));
+                        int playerID = _nextPlayerID++;
+                        Send(client, Build(PacketType.MethodData, (int)method, playerID, (playerID - 1) % 5 * 22f, 0f));
                         foreach (Packet known in _objects.Values) Send(client, known);
                     }
                     break;

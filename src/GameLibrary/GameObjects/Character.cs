@@ -24,8 +24,6 @@ namespace GameLibrary.GameObjects
         private bool _canMove;
         private Color _color;
 
-        public Player Player { get; }
-
         public Color Color => _color;
 
         public bool CanMove
@@ -41,7 +39,6 @@ namespace GameLibrary.GameObjects
         public Character(Color color, Player player, Vector2 offset, bool isLocal) : base(player.SpawnPosition + offset, isLocal)
         {
             _color = color;
-            Player = player;
             AddHandlers();
         }
 

@@ -9,14 +9,9 @@ namespace GameLibrary.Menus
     /// <summary>A HUD menu: the game hands it time, keys and clicks, and draws it over the world.</summary>
     public abstract class Menu
     {
-        protected static ContentManager Content { get; private set; }
-        protected static GameWindow Window { get; private set; }
-
-        /// <summary>Creates the HUD menus into the game's list.</summary>
+        /// <summary>Creates the HUD menus into the game's list; they draw generated textures and get the window in Draw.</summary>
         public static void ClientInit(List<Menu> menus, ContentManager content, GameWindow window)
         {
-            Content = content;
-            Window = window;
             menus.Add(new BuildMenu());
         }
 
