@@ -308,7 +308,7 @@ namespace CivilizationClient
 			mapPictureBox = new PictureBox { Location = new Point(10, 240), Size = new Size(864, 720), BorderStyle = BorderStyle.FixedSingle, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Green };
 
 			// 操作面板
-			grpActions = new GroupBox { Text = "操作", Location = new Point(884, 240), Size = new Size(570, 720) };
+			grpActions = new GroupBox { Text = "操作", Location = new Point(884, 240), Size = new Size(570, 750) };
 
 			// 采集按钮
 			int x = 10, y = 20;
@@ -610,6 +610,7 @@ namespace CivilizationClient
 			};
 			grpActions.Controls.Add(btnCancelElite);
 			x += 80;
+			if (x > 550) { x = 10; y += 30; }
 
 			var btnRecruit = new Button { Text = "征兵", Location = new Point(x, y), Size = new Size(75, 25) };
 			btnRecruit.Click += BtnRecruit_Click;
@@ -2095,8 +2096,8 @@ private void DoAction(string type, string param)
 				}
 				form.Close();
 			};
-			form.Controls.Add(clb);
 			form.Controls.Add(okBtn);
+			form.Controls.Add(clb);
 			form.ShowDialog(this);
 			return result;
 		}

@@ -65,6 +65,7 @@ namespace CivilizationClient.Tests
                 c.Click("造炮弹", Dialogs.Yes);
                 Assert.Equal(new[] { "Flour", "Cannonball" }, bob.Operations.Select(o => o["ActionName"]));
 
+                Assert.True(c.Field<GroupBox>("grpActions").ClientRectangle.Contains(c.Button("征兵").Bounds), "征兵 lies outside the 操作 group");
                 c.Click("征兵", f => { Assert.Contains("最多可征 65 人", Dialogs.Text(f)); return Dialogs.Input("70")(f); }, Dialogs.Yes, Dialogs.Yes);
                 Assert.Contains("操作失败", Dialogs.Seen.Last());
                 c.Click("征兵", Dialogs.Input("5"), Dialogs.Yes);
@@ -94,7 +95,12 @@ namespace CivilizationClient.Tests
                 }
                 c.Click("宣战", Dialogs.Check("华夏"), Dialogs.Yes, Dialogs.Yes);
                 Assert.Contains("尚未备战", Dialogs.Seen.Last());
-                c.Click("备战", Dialogs.Check("华夏", "埃及"), Dialogs.Yes);
+                c.Click("备战", f =>
+                {
+                    var ok = Dialogs.All(f).OfType<Button>().First(b => b.Text == "确定");
+                    Assert.Same(ok, f.GetChildAtPoint(new System.Drawing.Point(ok.Left + ok.Width / 2, ok.Top + ok.Height / 2)));
+                    return Dialogs.Check("华夏", "埃及")(f);
+                }, Dialogs.Yes);
                 c.Click("宣战", Dialogs.Check("华夏", "埃及"), Dialogs.Yes);
                 Assert.Equal(new[] { "华夏", "埃及" }, bob.DeclaredNations);
 
