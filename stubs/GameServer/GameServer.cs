@@ -51,7 +51,6 @@ namespace GameServer
                     Socket socket;
                     try { socket = _listener.AcceptSocket(); } catch (SocketException) { return; }
                     var client = new Client { Socket = socket };
-                    lock (_clients) _clients.Add(client);
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
@@ -128,6 +127,7 @@ namespace GameServer
                         int playerID = _nextPlayerID++;
                         Send(client, Build(PacketType.MethodData, (int)method, playerID, (playerID - 1) % 5 * 22f, 0f));
                         foreach (Packet known in _objects.Values) Send(client, known);
+                        _clients.Add(client);
                     }
                     break;
                 case MethodDataType.PlayerData:

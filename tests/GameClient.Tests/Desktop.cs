@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using GameLibrary;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using NetworkingLibrary;
 using Xunit;
 
@@ -59,6 +61,7 @@ namespace GameClient.Tests
         public Observer(int port)
         {
             socket.Connect(IPAddress.Loopback, port);
+            Transfer.SendTCP(new Packet(new object[] { (int)Net.PacketType.MethodData, (int)Net.MethodDataType.ClientInfoRequest }), socket, PacketCodeByte.Default);
             new Thread(() =>
             {
                 byte[] buffer = new byte[0];
@@ -67,16 +70,50 @@ namespace GameClient.Tests
                     while (true)
                         foreach (Packet packet in Transfer.Receive(socket, ref buffer))
                         {
-                            if (packet.GetInt() != (int)Net.PacketType.GameObjectRefresh) continue;
+                            int type = packet.GetInt();
+                            if (type != (int)Net.PacketType.GameObjectRefresh && type != (int)Net.PacketType.GameObjectMessage) continue;
                             packet.GetByte();
                             int id = packet.GetInt(), goDataType = packet.GetInt();
                             lock (Objects)
+                            {
+                                Follow();
+                                if (type == (int)Net.PacketType.GameObjectMessage)
+                                {
+                                    bool down = packet.GetString() == "KeyDown";
+                                    var key = (id, (Keys)packet.GetInt());
+                                    if (down) held.Add(key); else held.Remove(key);
+                                    continue;
+                                }
                                 Objects[id] = goDataType == -1 ? (-1, 0, 0, null)
                                     : (goDataType, packet.GetFloat(), packet.GetFloat(), goDataType == 0 ? new[] { packet.GetByte(), packet.GetByte(), packet.GetByte() } : null);
+                            }
                         }
                 }
                 catch (SocketException) { }
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Movement keys held by the objects' owners, by global ID, as their KeyDown and KeyUp messages tell.</summary>
+        readonly HashSet<(int id, Keys key)> held = new();
+        readonly Stopwatch sinceLastPacket = Stopwatch.StartNew();
+        static readonly Dictionary<Keys, Vector2> directions = new()
+        {
+            [Keys.W] = Vector2.UnitY, [Keys.Up] = Vector2.UnitY, [Keys.S] = -Vector2.UnitY, [Keys.Down] = -Vector2.UnitY,
+            [Keys.A] = -Vector2.UnitX, [Keys.Left] = -Vector2.UnitX, [Keys.D] = Vector2.UnitX, [Keys.Right] = Vector2.UnitX
+        };
+
+        /// <summary>Moves each object by its held keys since the last packet, as a client's copy moves between refreshes.</summary>
+        void Follow()
+        {
+            float seconds = (float)sinceLastPacket.Elapsed.TotalSeconds;
+            sinceLastPacket.Restart();
+            foreach (var keys in held.GroupBy(h => h.id))
+            {
+                Vector2 direction = keys.Aggregate(Vector2.Zero, (sum, h) => sum + directions[h.key]);
+                if (direction == Vector2.Zero || !Objects.TryGetValue(keys.Key, out var o)) continue;
+                Vector2 position = new Vector2(o.x, o.y) + Vector2.Normalize(direction) * GameLibrary.GameObjects.Character.SPEED * seconds;
+                Objects[keys.Key] = (o.goDataType, position.X, position.Y, o.color);
+            }
         }
 
         public (int goDataType, float x, float y, byte[] color) this[int id] { get { lock (Objects) return Objects.TryGetValue(id, out var o) ? o : (-2, 0, 0, null); } }

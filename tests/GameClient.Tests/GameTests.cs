@@ -87,12 +87,16 @@ namespace GameClient.Tests
         [Fact]
         public void KeysMoveTheCharacterTheCameraFollowsAndTheOtherClientSeesIt()
         {
+            // Until then CanMove is set, and the character refreshed, every frame.
+            Desktop.Until(() => Character.LifeSpan > 4);
             Vector2 start = Character.Position;
             Desktop.Run($"mousemove --window {f.Window} 400 240 keydown w sleep 0.5 keyup w");
             Assert.True(Character.Position.Y > start.Y + 10);
             Assert.Equal(start.X, Character.Position.X);
             Desktop.Until(() => Net.ClientCameraPosition == Character.Position);
-            Desktop.Until(() => f.Observer[Character.GlobalID].y == Character.Position.Y);
+            Thread.Sleep(300);
+            var copy = f.Observer[Character.GlobalID];
+            Assert.True(Vector2.Distance(new Vector2(copy.x, copy.y), Character.Position) < 0.05f, $"the other client's copy is at {copy.x},{copy.y}, the owner's at {Character.Position}");
         }
 
         [Fact]

@@ -76,7 +76,8 @@ namespace GameLibrary.GameObjects
 
         public void KeyUp(Keys key)
         {
-            if (IsLocal && _directions.ContainsKey(key)) SendMessage("KeyUp", (int)key);
+            // The refresh after the message puts the other clients' copies where this one stopped.
+            if (IsLocal && _directions.ContainsKey(key)) { SendMessage("KeyUp", (int)key); Changed(); }
         }
 
         public override void Update(GameTime gameTime)
