@@ -96,11 +96,9 @@ namespace GameClient.Tests
         /// <summary>Movement keys held by the objects' owners, by global ID, as their KeyDown and KeyUp messages tell.</summary>
         readonly HashSet<(int id, Keys key)> held = new();
         readonly Stopwatch sinceLastPacket = Stopwatch.StartNew();
-        static readonly Dictionary<Keys, Vector2> directions = new()
-        {
-            [Keys.W] = Vector2.UnitY, [Keys.Up] = Vector2.UnitY, [Keys.S] = -Vector2.UnitY, [Keys.Down] = -Vector2.UnitY,
-            [Keys.A] = -Vector2.UnitX, [Keys.Left] = -Vector2.UnitX, [Keys.D] = Vector2.UnitX, [Keys.Right] = Vector2.UnitX
-        };
+        /// <summary>The character's own key directions.</summary>
+        static readonly Dictionary<Keys, Vector2> directions = (Dictionary<Keys, Vector2>)typeof(GameLibrary.GameObjects.Character)
+            .GetField("_directions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 
         /// <summary>Moves each object by its held keys since the last packet, as a client's copy moves between refreshes.</summary>
         void Follow()
