@@ -179,7 +179,7 @@ namespace CivilizationClient
 			InitializeComponent();
 			ServicePointManager.DefaultConnectionLimit = 8;   // 两个事件流各占一个连接，请求仍需空闲连接
 			refreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
-			refreshTimer.Tick += (s, e) => { if (!isRefreshing) ThreadPool.QueueUserWorkItem(_ => { isRefreshing = true; RefreshState(); RefreshMessages(); isRefreshing = false; }); };
+			refreshTimer.Tick += (s, e) => { if (!isRefreshing) { isRefreshing = true; ThreadPool.QueueUserWorkItem(_ => { RefreshState(); RefreshMessages(); isRefreshing = false; }); } };
 			refreshTimer.Start();
 			TryAutoLogin();
 			Shown += (s, e) => ThreadPool.QueueUserWorkItem(_ => RefreshNationList());
@@ -287,13 +287,14 @@ namespace CivilizationClient
 			// 按钮
 			btnRefresh = new Button { Text = "刷新", Location = new Point(1000, 90) };
 			btnRefresh.Click += (s, e) => {
-				if (!isRefreshing)
+				if (!isRefreshing) {
+					isRefreshing = true;   // 在界面线程置位，计时器与按钮不会同时刷新
 					ThreadPool.QueueUserWorkItem(_ => {
-						isRefreshing = true;
 						RefreshState();
 						RefreshMessages();
 						isRefreshing = false;
 					});
+				}
 			};
 			btnTax = new Button { Text = "收税", Location = new Point(1000, 120) };
 			btnTax.Click += BtnTax_Click;
@@ -1067,14 +1068,12 @@ private void SSEMapLoop()
                         if (currentEvent == "map" && !string.IsNullOrEmpty(currentData))
                         {
                             byte[] pngBytes = Convert.FromBase64String(currentData);
-                            using (var ms = new MemoryStream(pngBytes))
-                            {
-                                Image img = Image.FromStream(ms);
-                                if (mapPictureBox.InvokeRequired)
-                                    mapPictureBox.Invoke(new Action(() => mapPictureBox.Image = img));
-                                else
-                                    mapPictureBox.Image = img;
-                            }
+                            Image img = Image.FromStream(new MemoryStream(pngBytes));   // 图像存在期间流须保持打开
+                            Action show = () => { var old = mapPictureBox.Image; mapPictureBox.Image = img; old?.Dispose(); };
+                            if (mapPictureBox.InvokeRequired)
+                                mapPictureBox.Invoke(show);
+                            else
+                                show();
                         }
                         currentEvent = null;
                         currentData = null;
@@ -1406,6 +1405,7 @@ private bool CheckAutoWageDay()
             MessageBox.Show("请求失败: " + ex.Message);
         }
     }
+    taxForm.Dispose();
 }
 private void CreateTaxSettingsPanel(TabPage page, string prefix)
 {
@@ -1617,7 +1617,7 @@ private void DoAction(string type, string param)
             }
 
             WageSelectionForm wageForm = new WageSelectionForm(copper, aluminum, silver);
-            wageForm.ShowDialog(this);
+            using (wageForm) wageForm.ShowDialog(this);
             if (wageForm.Cancelled) return;
 
             int wageCopper = wageForm.WageCopper;
@@ -2098,7 +2098,7 @@ private void DoAction(string type, string param)
 			};
 			form.Controls.Add(okBtn);
 			form.Controls.Add(clb);
-			form.ShowDialog(this);
+			using (form) form.ShowDialog(this);
 			return result;
 		}
 
@@ -2122,7 +2122,7 @@ private void DoAction(string type, string param)
 				}
 			};
 			form.Controls.Add(lb);
-			form.ShowDialog(this);
+			using (form) form.ShowDialog(this);
 			return result;
 		}
 		private string ShowSelectionDialog(string title, string[] items)
@@ -2136,7 +2136,7 @@ private void DoAction(string type, string param)
     string result = null;
     listBox.DoubleClick += (s, ev) => { if (listBox.SelectedItem != null) { result = listBox.SelectedItem.ToString(); selForm.Close(); } };
     selForm.Controls.Add(listBox);
-    selForm.ShowDialog(this);
+    using (selForm) selForm.ShowDialog(this);
     return result;
 }
 
@@ -2317,7 +2317,7 @@ private void DoAction(string type, string param)
     };
 
     selectForm.Controls.Add(listBox);
-    selectForm.ShowDialog(this);
+    using (selectForm) selectForm.ShowDialog(this);
 }
 private void BtnRecruit_Click(object sender, EventArgs e)
 {
