@@ -75,13 +75,16 @@ namespace GameClient
 
         public static void Update(GameTime gameTime)
         {
-            if (_bufferedGlobalIDs.Count + _requestedGlobalIDs < BUFFERED_GLOBALIDS_NO)
+            lock (_bufferedGlobalIDs)
             {
-                int amount = BUFFERED_GLOBALIDS_NO - _bufferedGlobalIDs.Count;
-                _requestedGlobalIDs += amount;
-                Packet packet = new Packet(new object[] { amount });
+                if (_bufferedGlobalIDs.Count + _requestedGlobalIDs < BUFFERED_GLOBALIDS_NO)
+                {
+                    int amount = BUFFERED_GLOBALIDS_NO - _bufferedGlobalIDs.Count - _requestedGlobalIDs;
+                    _requestedGlobalIDs += amount;
+                    Packet packet = new Packet(new object[] { amount });
 
-                NetClient.SendMethodData(packet, MethodDataType.GlobalIDRequest, false);
+                    NetClient.SendMethodData(packet, MethodDataType.GlobalIDRequest, false);
+                }
             }
 
             if (gameTime.TotalGameTime.TotalSeconds - _lastClockSync > CLOCKSYNC_INTERVAL)
@@ -149,7 +152,9 @@ namespace GameClient
         {
             try
             {
+                _serverDataSocket_.NoDelay = noDelay;
                 Transfer.SendTCP(packet, _serverDataSocket_, PacketCodeByte.Default);
+                _serverDataSocket_.NoDelay = false;
             }
             catch (Exception)
             {
@@ -315,10 +320,13 @@ namespace GameClient
         private static void GlobalIDRequest(Packet packet)
         {
             int amount = packet.GetInt();
-            _requestedGlobalIDs -= amount;
-            for (int i = 0; i < amount; i++)
+            lock (_bufferedGlobalIDs)
             {
-                _bufferedGlobalIDs.Add(packet.GetInt());
+                _requestedGlobalIDs -= amount;
+                for (int i = 0; i < amount; i++)
+                {
+                    _bufferedGlobalIDs.Add(packet.GetInt());
+                }
             }
         }
 
