@@ -179,7 +179,7 @@ namespace CivilizationClient
 			InitializeComponent();
 			ServicePointManager.DefaultConnectionLimit = 8;   // 两个事件流各占一个连接，请求仍需空闲连接
 			refreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
-			refreshTimer.Tick += (s, e) => { if (!isRefreshing) { isRefreshing = true; ThreadPool.QueueUserWorkItem(_ => { RefreshState(); RefreshMessages(); isRefreshing = false; }); } };
+			refreshTimer.Tick += (s, e) => { if (!isRefreshing) ThreadPool.QueueUserWorkItem(_ => { isRefreshing = true; RefreshState(); RefreshMessages(); isRefreshing = false; }); };
 			refreshTimer.Start();
 			TryAutoLogin();
 			Shown += (s, e) => ThreadPool.QueueUserWorkItem(_ => RefreshNationList());
@@ -287,14 +287,13 @@ namespace CivilizationClient
 			// 按钮
 			btnRefresh = new Button { Text = "刷新", Location = new Point(1000, 90) };
 			btnRefresh.Click += (s, e) => {
-				if (!isRefreshing) {
-					isRefreshing = true;   // 在界面线程置位，计时器与按钮不会同时刷新
+				if (!isRefreshing)
 					ThreadPool.QueueUserWorkItem(_ => {
+						isRefreshing = true;
 						RefreshState();
 						RefreshMessages();
 						isRefreshing = false;
 					});
-				}
 			};
 			btnTax = new Button { Text = "收税", Location = new Point(1000, 120) };
 			btnTax.Click += BtnTax_Click;
