@@ -1068,11 +1068,10 @@ private void SSEMapLoop()
                         {
                             byte[] pngBytes = Convert.FromBase64String(currentData);
                             Image img = Image.FromStream(new MemoryStream(pngBytes));   // 图像存在期间流须保持打开
-                            Action show = () => { var old = mapPictureBox.Image; mapPictureBox.Image = img; old?.Dispose(); };
                             if (mapPictureBox.InvokeRequired)
-                                mapPictureBox.Invoke(show);
+                                mapPictureBox.Invoke(new Action(() => mapPictureBox.Image = img));
                             else
-                                show();
+                                mapPictureBox.Image = img;
                         }
                         currentEvent = null;
                         currentData = null;
