@@ -15,7 +15,7 @@ namespace GameClient
     internal static class NetClient
     {
         //client
-        private static Socket _serverDataSocket_ = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        private static Socket _serverDataSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         private static UdpClient _udpClient;
         private static IPEndPoint _iPEndData, _iPEndFast;
 
@@ -46,30 +46,30 @@ namespace GameClient
 
             GameClient.LocalPlayer = localPlayer;
 
-            _serverDataSocket_.NoDelay = false;
-            _serverDataSocket_.DontFragment = true;
+            _serverDataSocket.NoDelay = false;
+            _serverDataSocket.DontFragment = true;
 
-            _receiveThreadData = new Thread(new ThreadStart(() => ReceiveTCP(_serverDataSocket_)));
+            _receiveThreadData = new Thread(new ThreadStart(() => ReceiveTCP(_serverDataSocket)));
             _receiveThreadFast = new Thread(new ThreadStart(ReceiveUDP));
 
-            string ipAdress = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "settings.txt")[0];
+            string ipAddress = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "settings.txt")[0];
 
-            Connect(ipAdress);
+            Connect(ipAddress);
 
-            while (!_serverDataSocket_.Connected)
+            while (!_serverDataSocket.Connected)
             {
-                Thread.Sleep(CLOCKSYNC_MESSAGE_NO);
+                Thread.Sleep(10);
             }
         }
 
-        public static void Connect(string ipAdress)
+        public static void Connect(string ipAddress)
         {
-            _iPEndData = new IPEndPoint(IPAddress.Parse(ipAdress.Split(':')[0]), int.Parse(ipAdress.Split(':')[1]));
-            _iPEndFast = new IPEndPoint(IPAddress.Parse(ipAdress.Split(':')[0]), int.Parse(ipAdress.Split(':')[1]) + 1);
+            _iPEndData = new IPEndPoint(IPAddress.Parse(ipAddress.Split(':')[0]), int.Parse(ipAddress.Split(':')[1]));
+            _iPEndFast = new IPEndPoint(IPAddress.Parse(ipAddress.Split(':')[0]), int.Parse(ipAddress.Split(':')[1]) + 1);
 
-            _serverDataSocket_.Connect(_iPEndData);
+            _serverDataSocket.Connect(_iPEndData);
 
-            Thread.Sleep(BUFFERED_GLOBALIDS_NO);
+            Thread.Sleep(100);
             _receiveThreadData.Start();
         }
 
@@ -91,8 +91,7 @@ namespace GameClient
             {
                 _clockSyncSendTimeStamp = Stopwatch.GetTimestamp();
 
-                Packet packet2 = new Packet(new object[] { 0 });
-                SendMethodData(packet2, MethodDataType.ClockSync, true);
+                SendMethodData(new Packet(new object[] { 0 }), MethodDataType.ClockSync, true);
 
                 _lastClockSync = gameTime.TotalGameTime.TotalSeconds;
             }
@@ -141,7 +140,7 @@ namespace GameClient
             {
                 lock (_socketBuffer)
                 {
-                    Transfer.SendTCP(_socketBuffer, _serverDataSocket_, PacketCodeByte.GameDataBuffer, _socketBufferIndex);
+                    Transfer.SendTCP(_socketBuffer, _serverDataSocket, PacketCodeByte.GameDataBuffer, _socketBufferIndex);
 
                     _socketBufferIndex = 0;
                 }
@@ -152,9 +151,9 @@ namespace GameClient
         {
             try
             {
-                _serverDataSocket_.NoDelay = noDelay;
-                Transfer.SendTCP(packet, _serverDataSocket_, PacketCodeByte.Default);
-                _serverDataSocket_.NoDelay = false;
+                _serverDataSocket.NoDelay = noDelay;
+                Transfer.SendTCP(packet, _serverDataSocket, PacketCodeByte.Default);
+                _serverDataSocket.NoDelay = false;
             }
             catch (Exception)
             {
@@ -334,8 +333,8 @@ namespace GameClient
         {
             _clockSyncLatency = (Stopwatch.GetTimestamp() - _clockSyncSendTimeStamp) / 2;
 
-            double rawTTime = packet.GetDouble();
-            double serverTime = rawTTime + (_clockSyncLatency / (double)Stopwatch.Frequency);
+            double rawTime = packet.GetDouble();
+            double serverTime = rawTime + (_clockSyncLatency / (double)Stopwatch.Frequency);
             Net.GlobalTime = serverTime;
         }
 
@@ -354,9 +353,9 @@ namespace GameClient
 
         public static void Exit()
         {
-            if (_serverDataSocket_ != null)
+            if (_serverDataSocket != null)
             {
-                _serverDataSocket_.Close();
+                _serverDataSocket.Close();
                 if (_udpClient != null)
                     _udpClient.Close();
                 NetworkingLibrary.NetLogger.Exit();
