@@ -191,14 +191,14 @@ namespace GameClient
                 // frame's changes.
                 NetClient.SendBuffer();//Send the network buffer
 
-                List<GameObject> gob = LocalGameObjectList.GameObjects;
+                List<GameObject> gameObjects = LocalGameObjectList.GameObjects;
                 // Dead objects are removed after the send, so their final state has already gone
                 // into the buffer.
-                for (int i = 0; i < gob.Count; i++)//Remove all objects that are not alive from the game object list
+                for (int i = 0; i < gameObjects.Count; i++)//Remove all objects that are not alive from the game object list
                 {
-                    if (gob[i] != null && gob[i].IsAlive == false)
+                    if (gameObjects[i] != null && gameObjects[i].IsAlive == false)
                     {
-                        LocalGameObjectList.Remove(gob[i]);
+                        LocalGameObjectList.Remove(gameObjects[i]);
                     }
                 }
 
@@ -425,10 +425,10 @@ namespace GameClient
                 RightClick();
             leftButton = mouseState.LeftButton == ButtonState.Pressed;
             rightButton = mouseState.RightButton == ButtonState.Pressed;
-            Point deltaSpeed = mouseState.Position - oldMousePos;//Change in mouse position
+            Point mouseDelta = mouseState.Position - oldMousePos;//Change in mouse position
             // Movement of more than 5 pixels in one frame counts as real mouse use. Smaller jitter
             // keeps adding to the idle time, and after 2 idle seconds the cursor hides.
-            if (deltaSpeed.ToVector2().Length() > 5)//Mouse is being moved, set mouse visibility on and reset inactive time
+            if (mouseDelta.ToVector2().Length() > 5)//Mouse is being moved, set mouse visibility on and reset inactive time
             {
                 IsMouseVisible = true;
                 inactiveTime = 0;
@@ -477,8 +477,8 @@ namespace GameClient
             // a cursor at world X 27 gives 27/11 ≈ 2.45, which rounds to 2, so the cursor lands at
             // 22. The offset is subtracted before rounding and added back after, so the grid
             // shifts with it.
-            BuildMenu.RoundedCursorPosition = new Vector2((float)Math.Round((MousePosition.X + LocalPlayer.Character.Position.X - placeOffset.X) / 11f) * 11 + placeOffset.X,
-                                        (float)Math.Round((MousePosition.Y + LocalPlayer.Character.Position.Y - placeOffset.Y) / 11f) * 11 + placeOffset.Y);
+            BuildMenu.RoundedCursorPosition = new Vector2((float)Math.Round((MousePosition.X + LocalPlayer.Character.Position.X - placeOffset.X) / Block.SIZE) * Block.SIZE + placeOffset.X,
+                                        (float)Math.Round((MousePosition.Y + LocalPlayer.Character.Position.Y - placeOffset.Y) / Block.SIZE) * Block.SIZE + placeOffset.Y);
             BuildMenu.CursorPosition = MousePosition;
         }
 
@@ -607,7 +607,7 @@ namespace GameClient
 
             // A key counts as newly pressed when it is down now but was not down last frame. This
             // relies on oldPressedKeys still holding last frame's keys, so both checks must run
-            // before line 369 replaces it.
+            // before UpdateControls replaces it.
             foreach(Keys k in pressedKeys)//Compare all keys that are pressed and all keys that were pressed last frame. Send event if those keys are not the same
             {
                 bool contains = false;
