@@ -523,7 +523,7 @@ namespace CivilizationClient
 			grpActions.Controls.Add(btnDeclareWar);
 			x += 80;
 			var btnAttackNormal = new Button { Text = "普通进攻", Location = new Point(x, y), Size = new Size(75, 25) };
-			btnAttackNormal.Click += (s, ev) => { string prepared = GetDeclaredNations(); if (string.IsNullOrEmpty(prepared)) { MessageBox.Show("没有已宣战的国家"); return; } string sel = ShowSingleSelectDialog("选择进攻国家（只能从宣战列表）", prepared.Split(',')); if (!string.IsNullOrEmpty(sel)) DoAction("attack_normal", sel); };
+			btnAttackNormal.Click += (s, ev) => { string declared = GetDeclaredNations(); if (string.IsNullOrEmpty(declared)) { MessageBox.Show("没有已宣战的国家"); return; } string sel = ShowSingleSelectDialog("选择进攻国家（只能从宣战列表）", declared.Split(',')); if (!string.IsNullOrEmpty(sel)) DoAction("attack_normal", sel); };
 			grpActions.Controls.Add(btnAttackNormal);
 			x += 80;
 
@@ -534,13 +534,13 @@ namespace CivilizationClient
 
 			// 轰炸
 			var btnBomb = new Button { Text = "轰炸", Location = new Point(x, y), Size = new Size(75, 25) };
-			btnBomb.Click += (s, ev) => { string prepared = GetDeclaredNations(); if (string.IsNullOrEmpty(prepared)) { MessageBox.Show("没有已宣战的国家"); return; } string sel = ShowSingleSelectDialog("选择轰炸国家（只能从宣战列表）", prepared.Split(',')); if (!string.IsNullOrEmpty(sel)) { string[] options = { "炸药包 (消耗2)", "TNT (消耗2)", "取消" }; string bomb = ShowSelectionDialog("选择轰炸方式", options); if (bomb == null || bomb == "取消") return; string param = bomb.Contains("炸药包") ? "explosive" : "tnt"; DoAction("attack_bomb", sel + "|" + param); } };
+			btnBomb.Click += (s, ev) => { string declared = GetDeclaredNations(); if (string.IsNullOrEmpty(declared)) { MessageBox.Show("没有已宣战的国家"); return; } string sel = ShowSingleSelectDialog("选择轰炸国家（只能从宣战列表）", declared.Split(',')); if (!string.IsNullOrEmpty(sel)) { string[] options = { "炸药包 (消耗2)", "TNT (消耗2)", "取消" }; string bomb = ShowSelectionDialog("选择轰炸方式", options); if (bomb == null || bomb == "取消") return; string param = bomb.Contains("炸药包") ? "explosive" : "tnt"; DoAction("attack_bomb", sel + "|" + param); } };
 			grpActions.Controls.Add(btnBomb);
 			x += 80;
 
 			// 发射火炮
 			var btnCannon = new Button { Text = "发射火炮", Location = new Point(x, y), Size = new Size(75, 25) };
-			btnCannon.Click += (s, ev) => { string prepared = GetDeclaredNations(); if (string.IsNullOrEmpty(prepared)) { MessageBox.Show("没有已宣战的国家"); return; } string sel = ShowSingleSelectDialog("选择炮击国家（只能从宣战列表）", prepared.Split(',')); if (!string.IsNullOrEmpty(sel)) DoAction("fire_cannon", sel); };
+			btnCannon.Click += (s, ev) => { string declared = GetDeclaredNations(); if (string.IsNullOrEmpty(declared)) { MessageBox.Show("没有已宣战的国家"); return; } string sel = ShowSingleSelectDialog("选择炮击国家（只能从宣战列表）", declared.Split(',')); if (!string.IsNullOrEmpty(sel)) DoAction("fire_cannon", sel); };
 			grpActions.Controls.Add(btnCannon);
 			x += 80;
 
@@ -1458,7 +1458,7 @@ private void CreateTaxSettingsPanel(TabPage page, string prefix)
 		private Dictionary<string, object> CollectTaxDataFromPanel(TabPage page)
 {
     var data = new Dictionary<string, object>();
-    string prefix = ((Control)page.Controls[0]).Name.Split('_')[0];
+    string prefix = page.Controls[0].Name.Split('_')[0];
 
     CheckBox progressiveCb = page.Controls.Find(prefix + "_chkProgressive", true)[0] as CheckBox;
     NumericUpDown linearNud = page.Controls.Find(prefix + "_nudRate", true)[0] as NumericUpDown;
@@ -1556,11 +1556,11 @@ private void DoAction(string type, string param)
         foreach (var o in rs)
         {
             var r = o as Dictionary<string, object>;
-            string type2 = r["Type"].ToString();
+            string resourceName = r["Type"].ToString();
             int amount = Convert.ToInt32(r["Amount"]);
-            if (type2 == "Copper") copper = amount;
-            else if (type2 == "Aluminum") aluminum = amount;
-            else if (type2 == "Silver") silver = amount;
+            if (resourceName == "Copper") copper = amount;
+            else if (resourceName == "Aluminum") aluminum = amount;
+            else if (resourceName == "Silver") silver = amount;
         }
     }
     List<string> options = new List<string>();
@@ -1668,14 +1668,14 @@ private void DoAction(string type, string param)
 						  $"效果：{GetBuildEffect(param)}\n" +
 		  $"工资总额每5点使产出倍数+1（不足5按1倍计算）。不发工资则无加成。";
 				case "smelt":
-					string[] sOps = param.Split('|');
-					string ore = sOps[0];
-					int count = sOps.Length > 1 ? int.Parse(sOps[1]) : 1;
+					string[] smeltParts = param.Split('|');
+					string ore = smeltParts[0];
+					int count = smeltParts.Length > 1 ? int.Parse(smeltParts[1]) : 1;
 					int totalCoal = (int)Math.Ceiling(count / 8.0);
-					int totalLime = (int)Math.Ceiling(count / 8.0);
+					int totalPartner = (int)Math.Ceiling(count / 8.0);
 					string partnerName = (ore == "AluminumOre") ? "冰晶石" : "石灰";
 					return $"冶炼 {ore} x{count}\n" +
-						  $"需要：{ore} x{count}、煤炭 x{totalCoal}、{partnerName} x{totalLime}\n" +
+						  $"需要：{ore} x{count}、煤炭 x{totalCoal}、{partnerName} x{totalPartner}\n" +
 						  $"耗时：固定20时间点（无论数量）\n" +
 						  $"产出：{count}单位金属\n" +
 		  $"工资总额每5点使产出倍数+1（不足5按1倍计算）。不发工资则无加成。";
