@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CivilizationClient.Tests
 {
-    /// <summary>Jobs C7–C13: the action buttons against the stand-in, logged in as bob of 罗马.</summary>
+    /// <summary>The action buttons against the stand-in, logged in as bob of 罗马.</summary>
     public class ActionTests
     {
         static ClientFixture LoggedIn(out Player bob, int startDay = 1)

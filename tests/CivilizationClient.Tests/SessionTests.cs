@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CivilizationClient.Tests
 {
-    /// <summary>Jobs C1–C6: nation list, proxy address, register, login, state panel, map and messages.</summary>
+    /// <summary>The nation list, proxy address, register, login, state panel, map and messages.</summary>
     public class SessionTests
     {
         [Fact]

@@ -64,7 +64,7 @@ namespace GameClient.Tests
         }
     }
 
-    /// <summary>Jobs G1–G7.</summary>
+    /// <summary>Start, movement, zoom, selection, building, sectors and the clock sync of the game in the fixture.</summary>
     public class GameTests : IClassFixture<GameFixture>
     {
         readonly GameFixture f;

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace GeometryDash.Tests
 {
-    /// <summary>Jobs D1–D3: the compiled Small Basic game, run by its own _Main on the library replacement.</summary>
+    /// <summary>The compiled Small Basic game, run by its own _Main on the library replacement.</summary>
     public class GameTests
     {
         const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
