@@ -32,7 +32,6 @@ namespace GameClient
         private const int MAX_SEND_TRIES = 3;
         private const int BUFFERED_GLOBALIDS_NO = 100;
         private const double CLOCKSYNC_INTERVAL = 2;
-        private const int CLOCKSYNC_MESSAGE_NO = 10;
 
         private static double _lastClockSync = -4f;
 
